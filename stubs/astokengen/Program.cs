@@ -7,6 +7,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 
+const int NonceSize = 12;
+const int TagSize = 16;
 var options = new Dictionary<string, string>();
 for (int i = 0; i < args.Length; i++)
 {
@@ -65,15 +67,7 @@ try
 
     long expiry = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + ((long?)token.Element("life_seconds") ?? 86400);
     string head = type + "." + Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Join("\n", listPaths)));
-    byte[] plain = Encoding.UTF8.GetBytes(user + "\n" + direction + "\n" + expiry);
-    byte[] nonce = RandomNumberGenerator.GetBytes(12);
-    byte[] cipher = new byte[plain.Length];
-    byte[] tag = new byte[16];
-    using (var aes = new AesGcm(KeyFor(type, key), tag.Length))
-    {
-        aes.Encrypt(nonce, plain, cipher, tag, Encoding.UTF8.GetBytes(head));
-    }
-    Console.WriteLine(head + "." + Convert.ToBase64String(nonce.Concat(cipher).Concat(tag).ToArray()));
+    Console.WriteLine(head + "." + Seal(head, type, key, user + "\n" + direction + "\n" + expiry));
     return 0;
 }
 catch (Exception e)
@@ -101,15 +95,29 @@ static string[] PathsOf(string token)
     return Encoding.UTF8.GetString(Convert.FromBase64String(token.Split('.')[1])).Split('\n');
 }
 
+// The sealed part: nonce, ciphertext and tag in base64, with the head (type and paths) authenticated.
+static string Seal(string head, string type, string key, string fields)
+{
+    byte[] plain = Encoding.UTF8.GetBytes(fields);
+    byte[] nonce = RandomNumberGenerator.GetBytes(NonceSize);
+    byte[] cipher = new byte[plain.Length];
+    byte[] tag = new byte[TagSize];
+    using (var aes = new AesGcm(KeyFor(type, key), TagSize))
+    {
+        aes.Encrypt(nonce, plain, cipher, tag, Encoding.UTF8.GetBytes(head));
+    }
+    return Convert.ToBase64String(nonce.Concat(cipher).Concat(tag).ToArray());
+}
+
 // The user, direction and expiry sealed in the token; throws when the key, type or token is wrong.
 static string[] Open(string token, string type, string key)
 {
     string[] parts = token.Split('.');
     byte[] sealedBytes = Convert.FromBase64String(parts[2]);
-    byte[] plain = new byte[sealedBytes.Length - 28];
-    using (var aes = new AesGcm(KeyFor(type, key), 16))
+    byte[] plain = new byte[sealedBytes.Length - NonceSize - TagSize];
+    using (var aes = new AesGcm(KeyFor(type, key), TagSize))
     {
-        aes.Decrypt(sealedBytes.AsSpan(0, 12), sealedBytes.AsSpan(12, plain.Length), sealedBytes.AsSpan(12 + plain.Length), plain,
+        aes.Decrypt(sealedBytes.AsSpan(0, NonceSize), sealedBytes.AsSpan(NonceSize, plain.Length), sealedBytes.AsSpan(NonceSize + plain.Length), plain,
             Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]));
     }
     return Encoding.UTF8.GetString(plain).Split('\n');
