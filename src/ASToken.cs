@@ -33,7 +33,7 @@ namespace norbenor.tokengen
                 DateTime expirationTime = DateTime.Now.Add(TimeSpan.FromSeconds(lifeSeconds));
                 // Stored at minute precision; for example, a life of 600 seconds created at
                 // 14:05:40 stores "14:15" and drops the seconds.
-                this._expirationString = expirationTime.ToString(DATE_FORMAT);
+                this._expirationString = expirationTime.ToString(DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
             }
             this._numberOfPaths = numberOfPaths;
             this._tokenString = tokenString;
@@ -77,7 +77,7 @@ namespace norbenor.tokengen
                 {
                     // Any failure, including a null string when no expiry was parsed, yields null
                     // rather than an exception.
-                    expirationTime = DateTime.ParseExact(this._expirationString, ASToken.DATE_FORMAT, System.Globalization.CultureInfo.CurrentCulture);
+                    expirationTime = DateTime.ParseExact(this._expirationString, ASToken.DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {

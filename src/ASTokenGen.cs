@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security;
 using System.Text;
+using System.Threading.Tasks;
 
 /// <summary>
 /// This library generates norbenor authorization tokens by calling the astokengen app.
@@ -634,8 +636,7 @@ namespace norbenor.tokengen
         /// </summary>
         private void writeNorbenorConfContents(StreamWriter file)
         {
-            // Values are concatenated into the XML without escaping, so a username or key
-            // containing '<' or '&' changes the document.
+            // The username and key are escaped, so '<' or '&' in them stays part of the value.
             file.Write("<?xml version='1.0' encoding='UTF-8'?>\n" +
                     "<CONF version=\"2\">    \n" +
                         "    <aaa>\n" +
@@ -643,11 +644,11 @@ namespace norbenor.tokengen
                                 "            <realm>\n" +
                                     "                <users>\n" +
                                         "                    <user>\n" +
-                                            "                        <name>" + this.Username + "</name>\n" +
+                                            "                        <name>" + SecurityElement.Escape(this.Username) + "</name>\n" +
                                             "                        <authorization>\n" +
                                                 "                            <token>\n" +
                                                     "                                <encryption_type>" + (this.EncryptionType == null ? EncryptionType.getDefault() : this.EncryptionType) + "</encryption_type>\n" +
-                                                    "                                <encryption_key>" + this._encryptionKey + "</encryption_key>\n" +
+                                                    "                                <encryption_key>" + SecurityElement.Escape(this._encryptionKey) + "</encryption_key>\n" +
                                                     "                                <life_seconds>" + this.getLifeSecondsInternal() + "</life_seconds>\n" +
                                                     "                                <filename_hash>sha1</filename_hash>\n" +
                                                 "                            </token>\n" +
@@ -889,14 +890,13 @@ namespace norbenor.tokengen
                 start.RedirectStandardError = true;
                 try
                 {
-                    Process process = Process.Start(start);
-
-                    StreamReader processOutput = process.StandardOutput;
-                    StreamReader processError = process.StandardError;
-
-                    // Output is read only after exit. If the process writes more than the pipe
-                    // buffer holds, it can block while this waits for it.
+                    using (Process process = Process.Start(start))
+                    {
+                    // Both streams are drained before waiting, so a full pipe cannot block the process.
+                    Task<string> errorText = process.StandardError.ReadToEndAsync();
+                    StringReader processOutput = new StringReader(process.StandardOutput.ReadToEnd());
                     process.WaitForExit();
+                    StringReader processError = new StringReader(errorText.Result);
                     int exitCode = process.ExitCode;
                     log("Ran!");
 
@@ -927,6 +927,7 @@ namespace norbenor.tokengen
                         this.log(line);
                     }
                     log("--- END RETURNED STREAM ---");
+                    }
                 }
                 catch (Exception e)
                 {

@@ -48,6 +48,8 @@ namespace norbenor.tokengen.Tests
             Assert.True(tokenGen.isTokenValid(token));
             tokenGen.EncryptionType = EncryptionType.AES128;
             Assert.False(tokenGen.isTokenValid(token));
+            tokenGen.EncryptionKey = "salt&pepper";
+            Assert.Equal("alice", tokenGen.getTokenDetails(tokenGen.generateASToken().TokenString).User);
         }
 
         [Fact]
