@@ -266,10 +266,10 @@ namespace norbenor.tokengen
         public string getTransferPaths()
         {
             string transferPath = "";
-            foreach (string _path in this._paths)
+            foreach (string path in this._paths)
             {
                 if (transferPath != "") { transferPath += ","; }
-                transferPath += _path;
+                transferPath += path;
             }
             return transferPath;
         }
@@ -471,10 +471,10 @@ namespace norbenor.tokengen
                 if(lines.Count>0)
                 {
                     string version = lines[0];
-                    string[] args = version.Split(' ');
+                    string[] words = version.Split(' ');
                     // The version is taken as the last space-separated word of the first output
                     // line.
-                    this._detected_astokengen_version =  args[args.Length - 1];
+                    this._detected_astokengen_version =  words[words.Length - 1];
                     this.log("Astokengen version: " + this._detected_astokengen_version);
                 }
                 else
@@ -621,13 +621,13 @@ namespace norbenor.tokengen
         /// </summary>
         private void writePathsListContents(StreamWriter file)
         {
-            foreach (string _path in this._paths)
+            foreach (string path in this._paths)
             {
                 // The file-pair list holds two lines per path: source then destination. Only the
                 // source side matters for download and only the destination for upload; the
                 // placeholder fills the ignored side.
-                if (this.Direction == Direction.DOWNLOAD) { file.Write(_path + "\n"); file.Write("generating-download-token-destination-path-ignored\n"); }
-                else { file.Write("generating-upload-token-source-path-ignored\n"); file.Write(_path + "\n"); }
+                if (this.Direction == Direction.DOWNLOAD) { file.Write(path + "\n"); file.Write("generating-download-token-destination-path-ignored\n"); }
+                else { file.Write("generating-upload-token-source-path-ignored\n"); file.Write(path + "\n"); }
             }
         }
 
