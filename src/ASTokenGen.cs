@@ -563,7 +563,6 @@ namespace norbenor.tokengen
         /// </summary>
         public ASToken getTokenDetails(string token)
         {
-            List<string> list = null;
             if (this.isBlank(token) || token.Contains(" "))
             {
                 this.log("Error: Token must not be blank and cannot contain spaces.");
@@ -580,7 +579,7 @@ namespace norbenor.tokengen
                 args.Add("-k");
                 args.Add(this._encryptionKey);
             }
-            list = this.executeAsTokenGen(args, false);
+            List<string> list = this.executeAsTokenGen(args, false);
             // An empty output is reported as null, not as a token with no details.
             if (list.Count <= 0) { list = null; }
             ASToken tokenDetails = null;
@@ -610,10 +609,7 @@ namespace norbenor.tokengen
                 this.log("Error: Token must not be blank and cannot contain spaces.");
                 return false;
             }
-            bool valid = false;
-            string validMessage = this.tokenGenCore(token);
-            if(validMessage != null) { valid = true; }
-            return valid;
+            return this.tokenGenCore(token) != null;
         }
 
         /// <summary>
@@ -971,14 +967,13 @@ namespace norbenor.tokengen
 
         private bool meetsAsTokenGenVersionRequirements()
         {
-            bool meetsRequirements = false;
             this.log("Checking astokengen version...");
             string sVersion = this.getAsTokenGenVersion();
             // Either conversion throws on a non-numeric part, and that exception reaches the
             // caller uncaught.
             long version = this.versionStringToVersionLong(sVersion);
             long minimumVersion = this.versionStringToVersionLong(ASTokenGen.MINIMUM_ASTOKENGEN_VERSION);
-            meetsRequirements = version >= minimumVersion;
+            bool meetsRequirements = version >= minimumVersion;
             if (meetsRequirements) { this.log("ASTokenGen meets requirements"); }
             else { this.log("Current astokengen (Version: " + sVersion + ", at path: " + this._asTokenGenPath + ") does not meet minimum version (" + ASTokenGen.MINIMUM_ASTOKENGEN_VERSION + ")"); }
             return meetsRequirements;
